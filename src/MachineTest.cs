@@ -10,6 +10,7 @@ using NeoIntactTwinCatMini;
 
 namespace NeoIntactMachineTest
 {
+    using IntactVisionServer = IntactVisionServerInterop.IntactVisionServer;
     class MachineTest : IDisposable
     {
         /// <summary>

@@ -7,6 +7,7 @@ using NeoIntactTwinCatMini;
 
 namespace NeoIntactMachineTest
 {
+    using IntactVisionServer = IntactVisionServerInterop.IntactVisionServer;
     /// <summary>
     /// Like the unsymmetric mode, but the PLC runs two pressure phases per position. The first
     /// suspends processing, the second stops it. The next position is sent only once all ten

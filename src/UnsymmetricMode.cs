@@ -7,6 +7,7 @@ using NeoIntactTwinCatMini;
 
 namespace NeoIntactMachineTest
 {
+    using IntactVisionServer = IntactVisionServerInterop.IntactVisionServer;
     /// <summary>
     /// One acquisition round per machine position: a group of ten processors, one per camera. The
     /// round ends when each processor has delivered one result.

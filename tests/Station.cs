@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using IntactVisionServer.Common;
+using Xunit;
+
+// The vision server is static, so tests that use it run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NeoIntactMachineTest.Tests
+{
+    /// <summary>
+    /// The program's MachineTest on a thread of its own with a single-threaded
+    /// SynchronizationContext, as the window's UI thread is, and a recording window in place of
+    /// MainWindow.
+    /// </summary>
+    sealed class Station : SynchronizationContext, IMainWindow, IDisposable
+    {
+        private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        private readonly List<string> texts = new List<string>();
+        private readonly List<Tuple<IntactVisionResult, int>> shown = new List<Tuple<IntactVisionResult, int>>();
+        private readonly ManualResetEventSlim stopped = new ManualResetEventSlim();
+
+        public Station()
+        {
+            new Thread(() =>
+                {
+                    SetSynchronizationContext(this);
+                    foreach (Action action in queue.GetConsumingEnumerable())
+                    {
+                        try
+                        {
+                            action();
+                        }
+                        catch (Exception exc)
+                        {
+                            Errors.Add(exc);
+                        }
+                    }
+                }) { IsBackground = true }.Start();
+            MachineTest = OnThread(() => new MachineTest(this));
+        }
+
+        public MachineTest MachineTest { get; }
+
+        /// <summary>
+        /// What threw on the UI thread, where a window would have crashed.
+        /// </summary>
+        public ConcurrentBag<Exception> Errors { get; } = new ConcurrentBag<Exception>();
+
+        public int StoreCount;
+
+        public string[] Texts
+        {
+            get { lock (texts) return texts.ToArray(); }
+        }
+
+        /// <summary>
+        /// Each result shown, once, with its camera number; the modes show earlier results again.
+        /// </summary>
+        public Tuple<IntactVisionResult, int>[] Results
+        {
+            get { lock (shown) return shown.Distinct().ToArray(); }
+        }
+
+        public T OnThread<T>(Func<T> function)
+        {
+            TaskCompletionSource<T> done = new TaskCompletionSource<T>();
+            queue.Add(() => done.SetResult(function()));
+            return done.Task.Result;
+        }
+
+        /// <summary>
+        /// Starts a test as the Run button does and waits until the window is told it stopped.
+        /// </summary>
+        public void Run(bool loop = false)
+        {
+            OnThread(() =>
+                {
+                    MachineTest.IsLooping = loop;
+                    MachineTest.StartTest();
+                    return 0;
+                });
+            Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)), "the test did not stop");
+        }
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            queue.Add(() => d(state));
+        }
+
+        public void ShowResultImages(IntactVisionResult intactVisionResult, int cameraNr)
+        {
+            lock (shown) shown.Add(Tuple.Create(intactVisionResult, cameraNr));
+        }
+
+        public void WriteInfoResult(int id, string text)
+        {
+        }
+
+        public void WriteInfoVideo(int id, string text)
+        {
+        }
+
+        public void ShowText(string text)
+        {
+            lock (texts) texts.Add(text);
+        }
+
+        public void StoreResults()
+        {
+            Interlocked.Increment(ref StoreCount);
+        }
+
+        public void NotifyTestStopped()
+        {
+            stopped.Set();
+        }
+
+        public void Dispose()
+        {
+            MachineTest.Dispose();
+        }
+    }
+}
