@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using IntactVisionServer.Common;
 using Xunit;
 
@@ -64,6 +66,30 @@ namespace NeoIntactMachineTest.Tests
         public Tuple<IntactVisionResult, int>[] Results
         {
             get { lock (shown) return shown.Distinct().ToArray(); }
+        }
+
+        /// <summary>
+        /// Writes a copy of the shipped example program in which each named element gets the
+        /// value that follows its name, or is removed where that value is null.
+        /// </summary>
+        public static string WriteExample(params string[] nameValuePairs)
+        {
+            XDocument program = XDocument.Load("ExampleProgram.xml");
+            for (int i = 0; i < nameValuePairs.Length; i += 2)
+            {
+                XElement element = program.Descendants().First(e => e.Name.LocalName == nameValuePairs[i]);
+                if (nameValuePairs[i + 1] == null)
+                {
+                    element.Remove();
+                }
+                else
+                {
+                    element.Value = nameValuePairs[i + 1];
+                }
+            }
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+            program.Save(path);
+            return path;
         }
 
         public T OnThread<T>(Func<T> function)
