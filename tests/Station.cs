@@ -100,9 +100,24 @@ namespace NeoIntactMachineTest.Tests
         }
 
         /// <summary>
-        /// Starts a test as the Run button does and waits until the window is told it stopped.
+        /// Loads a copy of the example program with short delays and the given changes, as Load
+        /// Program does.
         /// </summary>
-        public void Run(bool loop = false)
+        public void Load(params string[] nameValuePairs)
+        {
+            string path = WriteExample(new[] { "delay_after_flip", "00:00:00", "delay_after_transport_back", "00:00:00",
+                                               "delay_before_acquisition", "00:00:00" }.Concat(nameValuePairs).ToArray());
+            OnThread(() =>
+                {
+                    MachineTest.LoadProgram(path);
+                    return 0;
+                });
+        }
+
+        /// <summary>
+        /// Starts a test as the Run button does.
+        /// </summary>
+        public void Start(bool loop = false)
         {
             OnThread(() =>
                 {
@@ -110,7 +125,27 @@ namespace NeoIntactMachineTest.Tests
                     MachineTest.StartTest();
                     return 0;
                 });
+        }
+
+        /// <summary>
+        /// Waits until the window is told that the test stopped; nothing may have thrown on the
+        /// UI thread.
+        /// </summary>
+        public void WaitStopped()
+        {
             Assert.True(stopped.Wait(TimeSpan.FromSeconds(30)), "the test did not stop");
+            Assert.Empty(Errors);
+        }
+
+        public void Run()
+        {
+            Start();
+            WaitStopped();
+        }
+
+        public int Count(string text)
+        {
+            return Texts.Count(t => t == text);
         }
 
         public override void Post(SendOrPostCallback d, object state)
