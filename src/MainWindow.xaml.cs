@@ -510,6 +510,18 @@ namespace NeoIntactMachineTest
             }
         }
 
+        /// <summary>
+        /// The items stand in ImageProcessingMode's order. The selection made in XAML raises this
+        /// while the window is built, so the mode shown is in force from the start.
+        /// </summary>
+        private void cmbMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (!JustTestUI)
+            {
+                this.MachineTest.IPMode = (ImageProcessingMode)((ComboBox)sender).SelectedIndex;
+            }
+        }
+
         private void butRun_Checked(object sender, RoutedEventArgs e)
         {
             butRun.Content = "Stop Test";

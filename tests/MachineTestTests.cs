@@ -61,6 +61,22 @@ namespace NeoIntactMachineTest.Tests
         }
 
         [Fact]
+        public void AProgramWithAnotherEvacModeRunsInTheModeChosenInTheWindow()
+        {
+            using (Station station = new Station())
+            {
+                station.OnThread(() => station.MachineTest.IPMode = ImageProcessingMode.Symmetric);
+                station.Load("evacmode", "vacuum", "flip", "false", "transport_back", "false");
+
+                station.Run();
+
+                Assert.Equal(4, station.Count("OnNotifyResumed StartPressure 0"));
+                AssertResults(station, 4);
+                Assert.Equal(1, station.Count("Continuous test finished"));
+            }
+        }
+
+        [Fact]
         public void FlipAndTransportBackRunTheJobTwiceWithoutTheAirExhaustingCycle()
         {
             using (Station station = new Station())
