@@ -95,7 +95,17 @@ namespace NeoIntactMachineTest.Tests
         public T OnThread<T>(Func<T> function)
         {
             TaskCompletionSource<T> done = new TaskCompletionSource<T>();
-            queue.Add(() => done.SetResult(function()));
+            queue.Add(() =>
+                {
+                    try
+                    {
+                        done.SetResult(function());
+                    }
+                    catch (Exception exc)
+                    {
+                        done.SetException(exc);
+                    }
+                });
             return done.Task.Result;
         }
 
