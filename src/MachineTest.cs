@@ -104,13 +104,11 @@ namespace NeoIntactMachineTest
             {
                 return;
             }
+            // The flag is set before the task starts, so a second quick StartTest call sees it.
+            IsTestRunning = true;
             Task.Run(
                 () =>
                 {
-                    // The flag is set inside the task, so two quick StartTest calls can both pass
-                    // the check above before either sets it.
-                    IsTestRunning = true;
-
                     // The program's evac mode overrides the mode chosen in the UI; any other value
                     // keeps the current mode.
                     if(Program?.EvacMode == "symmetric")
@@ -411,14 +409,14 @@ namespace NeoIntactMachineTest
         private bool disposedValue = false;
 
         /// <summary>
-        /// The vision server is released even when called from the finalizer; the flag makes any
-        /// repeated call do nothing.
+        /// The vision server is released even when called from the finalizer, the site only by
+        /// Dispose; the flag makes any repeated call do nothing.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (!disposedValue)
             {
-                if (Site != null)
+                if (disposing && Site != null)
                 {
                     Site.Dispose();
                 }

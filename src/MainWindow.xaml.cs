@@ -402,10 +402,9 @@ namespace NeoIntactMachineTest
                 return;
             }
 
-            // The folder name has a resolution of one second. Two saves within the same second use
-            // the same folder, and File.Copy then throws because the program file already exists
-            // there.
-            String timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            // The folder name has a resolution of one millisecond, so each save gets a folder of its
+            // own.
+            String timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
             String folderName = Path.Combine(ConfigurationManager.AppSettings["ImageStorePath"], timestamp);
 
             if (!Directory.Exists(folderName))
@@ -581,10 +580,10 @@ namespace NeoIntactMachineTest
                         {
                             if (MessageBox.Show("Can not stop test, try another 30s? (else application will be closed)", "Warning", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
                             {
-                                // Close then disposes MachineTest in Window_Closed. After that the
-                                // loop checks done again, and since the flag has not changed it
-                                // goes back to polling.
+                                // Close then disposes MachineTest in Window_Closed, and the loop
+                                // ends.
                                 this.Close();
+                                done = true;
                             }
                             else
                             {

@@ -212,10 +212,14 @@ namespace NeoIntactMachineTest
                 IntactVisionServer.CloseGroup(groupId);
                 groupId = -1;
 
+                // Each round keeps its own ids and results, so a round started meanwhile neither
+                // changes them nor shows them again.
+                List<Tuple<int, int>> roundResultIds = new List<Tuple<int, int>>(resultIds);
+                Dictionary<Tuple<int, int>, IntactVisionResult> roundResults = results = new Dictionary<Tuple<int, int>, IntactVisionResult>();
                 _ = Task.Run(
                     () =>
                     {
-                        foreach (Tuple<int, int> resIdInd in resultIds)
+                        foreach (Tuple<int, int> resIdInd in roundResultIds)
                         {
                             IntactVisionServer.GetResult(resIdInd.Item1, out byte[] videoImage, out byte[] resultImage, out double[] anomalies, out DateTime timeStamp);
 
@@ -226,11 +230,11 @@ namespace NeoIntactMachineTest
                                 Anomalies = anomalies,
                                 TimeStamp = timeStamp
                             };
-                            results.Add(resIdInd, result);
+                            roundResults.Add(resIdInd, result);
                         }
-                        foreach (Tuple<int, int> resIdInd in results.Keys)
+                        foreach (Tuple<int, int> resIdInd in roundResults.Keys)
                         {
-                            MainWindow.ShowResultImages(results[resIdInd], resIdInd.Item2);
+                            MainWindow.ShowResultImages(roundResults[resIdInd], resIdInd.Item2);
                         }
                     }
                 );

@@ -156,10 +156,14 @@ namespace NeoIntactMachineTest
                 IntactVisionServer.CloseGroup(groupId);
                 groupId = -1;
 
+                // Each round keeps its own ids and results, so a round started meanwhile neither
+                // changes them nor shows them again.
+                List<Tuple<int, int>> roundResultIds = new List<Tuple<int, int>>(resultIds);
+                Dictionary<Tuple<int, int>, IntactVisionResult> roundResults = results = new Dictionary<Tuple<int, int>, IntactVisionResult>();
                 _ = Task.Run(
                     () =>
                     {
-                        foreach (Tuple<int, int> resIdInd in resultIds)
+                        foreach (Tuple<int, int> resIdInd in roundResultIds)
                         {
                             IntactVisionServer.GetResult(resIdInd.Item1, out byte[] videoImage, out byte[] resultImage, out double[] anomalies, out DateTime timeStamp);
 
@@ -170,14 +174,11 @@ namespace NeoIntactMachineTest
                                 Anomalies = anomalies,
                                 TimeStamp = timeStamp
                             };
-                            // Results are never cleared, so Add throws if a pair of result id and
-                            // camera index repeats in a later round, and earlier rounds are shown
-                            // again.
-                            results.Add(resIdInd, result);
+                            roundResults.Add(resIdInd, result);
                         }
-                        foreach (Tuple<int, int> resIdInd in results.Keys)
+                        foreach (Tuple<int, int> resIdInd in roundResults.Keys)
                         {
-                            MainWindow.ShowResultImages(results[resIdInd], resIdInd.Item2);
+                            MainWindow.ShowResultImages(roundResults[resIdInd], resIdInd.Item2);
                         }
                     }
                 );

@@ -114,6 +114,26 @@ namespace NeoIntactMachineTest.Tests
         }
 
         [Fact]
+        public void StartingTwiceInQuickSuccessionRunsOneTest()
+        {
+            using (Station station = new Station())
+            {
+                station.Load("flip", "false", "transport_back", "true");
+                station.OnThread(() =>
+                    {
+                        station.MachineTest.StartTest();
+                        station.MachineTest.StartTest();
+                        return 0;
+                    });
+                station.WaitStopped();
+                SpinWait.SpinUntil(() => station.Count("Continuous test finished") > 1, 1000);
+
+                Assert.Equal(1, station.Count("Continuous test finished"));
+                Assert.Equal(1, station.StoreCount);
+            }
+        }
+
+        [Fact]
         public void TheChecksBeforeTheMachineStartsStopTheTest()
         {
             using (Station station = new Station())

@@ -61,11 +61,11 @@ namespace NeoIntactMachineTest.Tests
         }
 
         /// <summary>
-        /// Each result shown, once, with its camera number; the modes show earlier results again.
+        /// Each result shown, with its camera number, as often as it was shown.
         /// </summary>
         public Tuple<IntactVisionResult, int>[] Results
         {
-            get { lock (shown) return shown.Distinct().ToArray(); }
+            get { lock (shown) return shown.ToArray(); }
         }
 
         /// <summary>
