@@ -17,7 +17,6 @@ namespace NeoIntactMachineTest
         private int groupId;
         private Dictionary<int, int> imageProcessors;
         private List<Tuple<int, int>> resultIds = new List<Tuple<int, int>>();
-        private Dictionary<Tuple<int, int>, IntactVisionResult> results = new Dictionary<Tuple<int, int>, IntactVisionResult>();
 
         private IMainWindow MainWindow { get; set; }
         private Site Site { get; set; }
@@ -159,10 +158,10 @@ namespace NeoIntactMachineTest
                 // Each round keeps its own ids and results, so a round started meanwhile neither
                 // changes them nor shows them again.
                 List<Tuple<int, int>> roundResultIds = new List<Tuple<int, int>>(resultIds);
-                Dictionary<Tuple<int, int>, IntactVisionResult> roundResults = results = new Dictionary<Tuple<int, int>, IntactVisionResult>();
                 _ = Task.Run(
                     () =>
                     {
+                        Dictionary<Tuple<int, int>, IntactVisionResult> roundResults = new Dictionary<Tuple<int, int>, IntactVisionResult>();
                         foreach (Tuple<int, int> resIdInd in roundResultIds)
                         {
                             IntactVisionServer.GetResult(resIdInd.Item1, out byte[] videoImage, out byte[] resultImage, out double[] anomalies, out DateTime timeStamp);
