@@ -1,9 +1,5 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
 using IntactVisionServer.Common;
-using Microsoft.Win32;
-using MsgBox=System.Windows.MessageBox;
 
 namespace NeoIntactMachineTest {
     /// <summary>
