@@ -81,7 +81,7 @@ namespace NeoIntactMachineTest {
             var width = float.Parse(widthEle.Value, CultureInfo.InvariantCulture);
             var checkWidth = bool.Parse(widthEle.Attribute("check").Value);
             // Tolerance is read once per tire and applies to every checked dimension.
-            var tolerancePots = float.Parse(LocalElement(tire, "tolerance").Value, CultureInfo.InvariantCulture);
+            var tolerance = float.Parse(LocalElement(tire, "tolerance").Value, CultureInfo.InvariantCulture);
             var evacMode = LocalElement(parameters, "evacmode").Value;
             var simulatePressure = bool.Parse(LocalElement(parameters, "simulate_pressure").Value);
             var simulatedPressure = float.Parse(LocalElement(parameters, "pressure").Value, CultureInfo.InvariantCulture);
@@ -115,7 +115,7 @@ namespace NeoIntactMachineTest {
                 jobCycles.Add(jobCycle);
             }
             return new NeoIntactTestProgram(jobName, jobCreatedAt, jobChangedAt, innerDiameter, checkInnerDiameter,
-                outerDiameter, checkOuterDiameter, width, checkWidth, tolerancePots, evacMode, simulatePressure,
+                outerDiameter, checkOuterDiameter, width, checkWidth, tolerance, evacMode, simulatePressure,
                 simulatedPressure, pressSimDuration, flip, delayAfterFlip, transportBack, delayAfterTransportBack,
                 delayBeforeAcquisition, jobCycles);
         }
@@ -139,8 +139,8 @@ namespace NeoIntactMachineTest {
                 Console.WriteLine(attribute.Value);
             }
             depth++;
-            foreach (var kidele in element.Elements()) {
-                PrintRecursive(kidele, depth);
+            foreach (var childElement in element.Elements()) {
+                PrintRecursive(childElement, depth);
             }
         }
     }
