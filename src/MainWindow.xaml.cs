@@ -99,19 +99,18 @@ namespace NeoIntactMachineTest
             return foundChild;
         }
 
-        public void ShowText(String t)
+        public void ShowText(String text)
         {
             // Callers run on worker threads, so every UI change is posted to the context captured
             // in the constructor. Post queues the callback and returns at once, so calls from a
             // worker thread are not blocked by the UI thread.
             synchronizationContext.Post(new SendOrPostCallback(os =>
             {
-                String s = (String)t;
                 DateTime dt = DateTime.Now;
                 // New lines go at the top of the text. The stamp is only minute.second.millisecond
                 // without padding, so 12:05:07.009 shows as "5.7.9".
-                resultText.Text = dt.Minute + "." + dt.Second + "." + dt.Millisecond + ": " + s + "\n" + resultText.Text;
-            }), t);
+                resultText.Text = dt.Minute + "." + dt.Second + "." + dt.Millisecond + ": " + text + "\n" + resultText.Text;
+            }), text);
 
         }
 
