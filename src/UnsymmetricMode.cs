@@ -24,15 +24,15 @@ namespace NeoIntactMachineTest
 
         private bool SimulatePressure { get; set; }
         private float Pressure { get; set; }
-        private System.TimeSpan Duration { get; set; }
-        private System.TimeSpan DelayBeforeAcquisition { get; set; }
+        private TimeSpan Duration { get; set; }
+        private TimeSpan DelayBeforeAcquisition { get; set; }
 
         public UnsymmetricMode(IMainWindow mainWindow, Site site)
         {
             this.MainWindow = mainWindow;
             Site = site;
             Pressure = 0.0f;
-            Duration = System.TimeSpan.FromSeconds(2.0);
+            Duration = TimeSpan.FromSeconds(2.0);
         }
 
         public void SetLoadSpec(bool simulate, float pressure, TimeSpan duration, TimeSpan delayBeforeAcquisition)
